@@ -23,7 +23,7 @@ namespace MyMod {
             Item = new CustomItem {
                 Id = (ItemType)7700,
                 DisplayName = "Golden Gun",
-                BaseItem = ItemType.Shotgun,
+                BaseItem = ItemType.DUELING_PISTOL,
                 HeldEquipment = EquipmentType.Gun,
                 // The 3D model lives in a folder of its own next to this plugin.
                 AssetFolder = "GoldenGunModel",
@@ -135,6 +135,27 @@ namespace MyMod {
             // A use that's still pending counts as not being able to shoot.
             bool canUse = inventory.CanUseEquippedItem(false, false, out _, out _, out _, out bool waitingForItemToBeUsed);
             return canUse && !waitingForItemToBeUsed && GoldenGun.IsHolding(inventory);
+        }
+    }
+
+    /// <summary>
+    /// The one-shot kill: while the golden gun's shot is taken, the hit that would knock the
+    /// target down eliminates them instead. Hits are decided by the host, so only the host's
+    /// OneShotKill counts.
+    /// </summary>
+    [HarmonyPatch(typeof(PlayerInfo), nameof(PlayerInfo.ServerKnockDown))]
+    internal static class TagGoldenShotPatch {
+        /// <summary>
+        /// Set by DelayedShot only while the first step of the game's routine runs.
+        /// </summary>
+        internal static PlayerInventory GoldenShooter;
+
+        static bool Prefix(PlayerInfo __instance, PlayerInfo attacker) {
+            if (GoldenShooter == null || !GoldenGun.OneShotKill.Value || !NetworkServer.active) {
+                return true;
+            }
+            __instance.ServerEliminate(attacker);
+            return false;
         }
     }
 
