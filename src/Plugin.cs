@@ -22,6 +22,7 @@ namespace MyMod
             CustomItems.Register(GoldenGun.Create(Config));
             harmony = new Harmony(Guid);
             harmony.PatchAll(typeof(Plugin).Assembly);
+            Config.SettingChanged += (sender, args) => ReloadItems();
             Log.LogInfo($"MyMod loaded: {CustomItems.All.Count} custom item(s), patches applied.");
         }
 
@@ -29,6 +30,22 @@ namespace MyMod
         {
             CustomItemRegistration.Tick();
             CustomItemVisuals.Tick();
+        }
+
+        // A changed model, texture, icon or sound setting takes effect at once: the files are read again,
+        // the pickups get their new look, the looks in hand are undone (Tick rebuilds them) and the icons
+        // are made again.
+        private static void ReloadItems()
+        {
+            foreach (CustomItem item in CustomItems.All)
+            {
+                item.Model.Reload();
+                item.AimSound.Reload();
+                item.UseSound.Reload();
+                item.Pickup.ApplyLook();
+            }
+            CustomItemVisuals.ResetAll();
+            CustomItemRegistration.ReloadIcons();
         }
 
         private void OnDestroy()

@@ -127,11 +127,16 @@ namespace StandInGame
 
         private static string Format(Vector3 v) => FormattableString.Invariant($"({v.x:0.###}, {v.y:0.###}, {v.z:0.###})");
 
+        // The equipment the hand holds, and what it has put away.
         private static void PrintHand(string label, EquipmentSwitcher hand)
         {
-            Equipment equipment = hand.CurrentEquipment;
-            Console.WriteLine(equipment == null ? $"{label}: nothing" : $"{label}: {equipment.name} ({equipment.Type})");
-            if (equipment != null) PrintRenderers(equipment.gameObject);
+            Equipment[] equipment = hand.GetComponentsInChildren<Equipment>(true);
+            if (equipment.Length == 0) Console.WriteLine($"{label}: nothing");
+            foreach (Equipment e in equipment)
+            {
+                Console.WriteLine($"{label}: {e.name} ({e.Type}){(e == hand.CurrentEquipment ? "" : ", put away")}");
+                PrintRenderers(e.gameObject);
+            }
         }
 
         // Each renderer, drawn or hidden, where it sits in its parent, and its materials.
@@ -140,7 +145,7 @@ namespace StandInGame
             foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(true))
             {
                 Transform t = renderer.transform;
-                bool drawn = renderer.enabled && !renderer.forceRenderingOff && renderer.gameObject.activeInHierarchy;
+                bool drawn = renderer.enabled && !renderer.forceRenderingOff;
                 Console.WriteLine($"  {renderer.name}: {(drawn ? "drawn" : "hidden")}, position {Format(t.localPosition)}, rotation {Format(t.localRotation.eulerAngles)}, scale {Format(t.localScale)}");
                 foreach (Material material in renderer.sharedMaterials)
                     Console.WriteLine($"    material '{material?.name}' colour {material?.GetColor("_BaseColor")} texture '{material?.GetTexture("_BaseMap")?.name}'");

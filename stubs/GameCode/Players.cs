@@ -271,14 +271,20 @@ public class Equipment : MonoBehaviour
     public EquipmentType Type;
 }
 
+// A hand keeps the equipment it has held, put away (inactive) until it is held again.
 public class EquipmentSwitcher : MonoBehaviour
 {
+    private readonly Dictionary<GameObject, Equipment> kept = new Dictionary<GameObject, Equipment>();
     public Equipment CurrentEquipment { get; private set; }
 
     public void SetEquipment(GameObject prefab)
     {
-        if (CurrentEquipment != null) Destroy(CurrentEquipment.gameObject);
-        CurrentEquipment = prefab != null ? Instantiate(prefab, transform).GetComponent<Equipment>() : null;
+        if (CurrentEquipment != null) CurrentEquipment.gameObject.SetActive(false);
+        CurrentEquipment = null;
+        if (prefab == null) return;
+        if (!kept.TryGetValue(prefab, out Equipment equipment)) kept[prefab] = equipment = Instantiate(prefab, transform).GetComponent<Equipment>();
+        equipment.gameObject.SetActive(true);
+        CurrentEquipment = equipment;
     }
 }
 
