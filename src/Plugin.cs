@@ -23,7 +23,6 @@ namespace MyMod
             harmony = new Harmony(Guid);
             harmony.PatchAll(typeof(Plugin).Assembly);
             Config.SettingChanged += (sender, args) => ReloadItems();
-            Log.LogInfo($"MyMod loaded: {CustomItems.All.Count} custom item(s), patches applied.");
         }
 
         private void Update()

@@ -58,9 +58,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
-        public void LogMessage(object data) => Log("Message", data);
-        public void LogFatal(object data) => Log("Fatal", data);
         private void Log(string level, object data)
         {
             foreach (string line in (data?.ToString() ?? "").Replace("\r\n", "\n").Split('\n'))
@@ -90,25 +87,17 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
-        {
-            if (minValue.CompareTo(maxValue) > 0) throw new ArgumentException("minValue has to be lower than maxValue");
-            (MinValue, MaxValue) = (minValue, maxValue);
-        }
+        public AcceptableValueRange(T minValue, T maxValue) => (MinValue, MaxValue) = (minValue, maxValue);
         public T MinValue { get; }
         public T MaxValue { get; }
         public override object Clamp(object value) =>
             MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() =>
             FormattableString.Invariant($"# Acceptable value range: From {MinValue} to {MaxValue}");
     }
@@ -154,7 +143,6 @@ namespace BepInEx.Configuration
         private T _value;
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(configFile, definition, typeof(T), defaultValue, description) => _value = ClampValue(defaultValue);
-        public event EventHandler SettingChanged;
         public T Value
         {
             get => _value;
@@ -163,7 +151,6 @@ namespace BepInEx.Configuration
                 value = ClampValue(value);
                 if (EqualityComparer<T>.Default.Equals(value, _value)) return;
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged(this);
             }
         }
@@ -182,14 +169,13 @@ namespace BepInEx.Configuration
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
-            ConfigFilePath = Path.GetFullPath(configPath ?? throw new ArgumentNullException(nameof(configPath)));
+            ConfigFilePath = Path.GetFullPath(configPath);
             _owner = ownerMetadata;
             if (File.Exists(ConfigFilePath)) Load();
             if (saveOnInit) Save();
         }
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public IEnumerable<ConfigEntryBase> Entries => _entries.Values;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         private static string Id(string section, string key) => section + "\u0001" + key;
@@ -213,11 +199,8 @@ namespace BepInEx.Configuration
             Bind(section, key, defaultValue, new ConfigDescription(description));
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            if (string.IsNullOrWhiteSpace(section) || string.IsNullOrWhiteSpace(key)) throw new ArgumentException("Section and key must not be empty.");
             string id = Id(section, key);
-            if (_entries.TryGetValue(id, out ConfigEntryBase existing))
-                return existing as ConfigEntry<T> ?? throw new ArgumentException(
-                    $"Setting \"{existing.Definition}\" is already bound with type {existing.SettingType.Name}, not {typeof(T).Name}.");
+            if (_entries.TryGetValue(id, out ConfigEntryBase existing)) return (ConfigEntry<T>)existing;
             var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription);
             _entries[id] = entry;
             if (_orphans.Remove(id, out var orphan) && entry.TryParse(orphan.Value, out object parsed)) entry.SetWithoutEvents(parsed);
@@ -273,8 +256,6 @@ namespace BepInEx.Configuration
             if (type == typeof(bool)) return bool.Parse(text);
             if (type == typeof(int)) return int.Parse(text, NumberStyles.Integer, CultureInfo.InvariantCulture);
             if (type == typeof(float)) return float.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
-            if (type == typeof(double)) return double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
-            if (type.IsEnum) return Enum.Parse(type, text, true);
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
     }

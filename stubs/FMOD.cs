@@ -6,16 +6,12 @@ using System.Text;
 
 namespace FMOD
 {
-    public enum RESULT { OK, ERR_FILE_NOTFOUND, ERR_FORMAT, ERR_INVALID_HANDLE, ERR_INVALID_PARAM }
+    public enum RESULT { OK, ERR_FILE_NOTFOUND, ERR_FORMAT, ERR_INVALID_HANDLE }
 
     [Flags]
-    public enum MODE : uint
-    {
-        DEFAULT = 0, LOOP_OFF = 0x1, LOOP_NORMAL = 0x2, _2D = 0x8, _3D = 0x10,
-        CREATESTREAM = 0x80, CREATESAMPLE = 0x100, _3D_LINEARSQUAREROLLOFF = 0x00200000
-    }
+    public enum MODE : uint { LOOP_OFF = 0x1, _3D = 0x10, CREATESAMPLE = 0x100, _3D_LINEARSQUAREROLLOFF = 0x00200000 }
 
-    public enum TIMEUNIT { MS = 1, PCM = 2, PCMBYTES = 4 }
+    public enum TIMEUNIT { MS = 1 }
 
     public struct VECTOR { public float x, y, z; }
 
@@ -26,7 +22,7 @@ namespace FMOD
     internal sealed class ChannelData
     {
         internal SoundData Sound;
-        internal VECTOR Position, Velocity;
+        internal VECTOR Position;
         internal float Volume = 1f, MinDistance = 1f, MaxDistance = 10000f;
         internal bool Paused = true;
     }
@@ -46,7 +42,7 @@ namespace FMOD
         {
             length = 0;
             if (!Valid) return RESULT.ERR_INVALID_HANDLE;
-            if (unit == TIMEUNIT.MS) length = Data.LengthMs;
+            length = Data.LengthMs;
             return RESULT.OK;
         }
     }
@@ -60,13 +56,11 @@ namespace FMOD
         {
             if (!Valid) return RESULT.ERR_INVALID_HANDLE;
             Data.Position = pos;
-            Data.Velocity = vel;
             return RESULT.OK;
         }
         public RESULT set3DMinMaxDistance(float mindistance, float maxdistance)
         {
             if (!Valid) return RESULT.ERR_INVALID_HANDLE;
-            if (mindistance < 0f || maxdistance < mindistance) return RESULT.ERR_INVALID_PARAM;
             Data.MinDistance = mindistance;
             Data.MaxDistance = maxdistance;
             return RESULT.OK;
@@ -99,7 +93,6 @@ namespace FMOD
         public RESULT createSound(string name, MODE mode, out Sound sound)
         {
             sound = default;
-            if (string.IsNullOrEmpty(name)) return RESULT.ERR_INVALID_PARAM;
             byte[] b;
             try { b = File.ReadAllBytes(name); }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { return RESULT.ERR_FILE_NOTFOUND; }
@@ -182,10 +175,6 @@ namespace FMODUnity
     {
         public static FMOD.System CoreSystem { get; } = default;
 
-        public static FMOD.Studio.EventInstance CreateInstance(string path)
-        {
-            if (string.IsNullOrEmpty(path)) throw new ArgumentException("Event path must not be empty.", nameof(path));
-            return new FMOD.Studio.EventInstance(new FMOD.Studio.EventData { Path = path });
-        }
+        public static FMOD.Studio.EventInstance CreateInstance(string path) => new FMOD.Studio.EventInstance(new FMOD.Studio.EventData { Path = path });
     }
 }

@@ -10,7 +10,6 @@ namespace Mirror
     public class NetworkBehaviour : MonoBehaviour
     {
         public bool isLocalPlayer { get; set; }
-        public bool isServer => NetworkServer.active;
     }
 
     public class NetworkIdentity : MonoBehaviour

@@ -112,7 +112,7 @@ public class ModelTests
     {
         using var game = new GameFolder();
         game.Write("golden_gun.obj", Bar);
-        string output = game.Run("cheats on", "giveGoldenGun", "select 1", "config \"Golden Gun Model\" Scale 2", "hand", "select 0", "wait 0.1");
+        string output = game.Run("cheats on", "giveGoldenGun", "select 1", "config \"Golden Gun Model\" Scale 2", "hand");
         Assert.Contains("Golden Gun Model: drawn, position (0.025, -0.05, 0.25), rotation (0, 270, 0), scale (0.5, 0.5, 0.5)", GameFolder.After(output, "hand"));
         string putAway = game.Run("cheats on", "giveGoldenGun", "select 1", "select 0", "hand");
         Assert.Contains("DuelingPistol(Clone) (Gun), put away\n  DuelingPistol(Clone): drawn", GameFolder.After(putAway, "hand"));

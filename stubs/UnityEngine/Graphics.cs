@@ -14,8 +14,8 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5, RGBAFloat = 20 }
-    public enum RenderTextureFormat { ARGB32, Default }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 }
     public enum TextureWrapMode { Repeat, Clamp }
 
     public sealed class Mesh : Object
@@ -28,9 +28,6 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
         public int vertexCount => positions.Count;
-        public Vector3[] vertices => positions.ToArray();
-        public Vector3[] normals => normalList.ToArray();
-        public Vector2[] uv => uvList.ToArray();
         public int[] triangles => submeshes.SelectMany(s => s).ToArray();
 
         public int subMeshCount
@@ -46,7 +43,6 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> inVertices) { positions.Clear(); positions.AddRange(inVertices); }
         public void SetNormals(List<Vector3> inNormals) { normalList.Clear(); normalList.AddRange(inNormals); }
         public void SetUVs(int channel, List<Vector2> uvs) { uvList.Clear(); uvList.AddRange(uvs); }
-        public int[] GetTriangles(int submesh) => (int[])submeshes[submesh].Clone();
 
         public void SetTriangles(List<int> triangles, int submesh)
         {
@@ -172,14 +168,12 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         private static Texture2D white;
-        private readonly bool storesFloats;
         public bool isReadable { get; private set; } = true;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            storesFloats = textureFormat == TextureFormat.RGBAFloat;
             Resize(width, height);
         }
 
@@ -220,10 +214,9 @@ namespace UnityEngine
             for (int i = 0; i < colors.Length; i++) pixels[i] = Store(colors[i]);
         }
 
-        // 8-bit formats keep each channel between 0 and 1, in steps of 1/255.
-        private Color Store(Color c)
+        // Each channel is kept between 0 and 1, in steps of 1/255.
+        private static Color Store(Color c)
         {
-            if (storesFloats) return c;
             static float Q(float v) => (float)Math.Round(Math.Clamp(v, 0f, 1f) * 255f) / 255f;
             return new Color(Q(c.r), Q(c.g), Q(c.b), Q(c.a));
         }

@@ -58,30 +58,18 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : MonoBehaviour => Engine.behaviours.OfType<T>().Where(b => b.isActiveAndEnabled).ToArray();
 
-        public static T Instantiate<T>(T original, Transform parent = null) where T : Object
+        public static GameObject Instantiate(GameObject original, Transform parent = null)
         {
             if (Dead(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is Component c)
-            {
-                GameObject copy = Instantiate(c.gameObject, parent);
-                return (T)(Object)copy.components[c.gameObject.components.IndexOf(c)];
-            }
-            if (!(original is GameObject source))
-            {
-                Object clone = original.ShallowCopy();
-                clone.name = original.name + "(Clone)";
-                return (T)clone;
-            }
-
             // The whole tree is copied, then every reference to an object inside the tree is pointed at its copy.
             var map = new Dictionary<Object, Object>();
-            GameObject root = CopyTree(source, map);
+            GameObject root = CopyTree(original, map);
             foreach (Object o in map.Values)
                 if (o is Component component && !(o is Transform)) Remap(component, map);
-            root.name = source.name + "(Clone)";
+            root.name = original.name + "(Clone)";
             root.transform.SetParent(parent, false);
             if (parent == null) root.AwakeTree();
-            return (T)(Object)root;
+            return root;
         }
 
         private static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map)
@@ -116,15 +104,7 @@ namespace UnityEngine
             {
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    object value = field.GetValue(c);
-                    if (value is Object o && map.TryGetValue(o, out Object mapped)) field.SetValue(c, mapped);
-                    else if (value is Object[] array)
-                    {
-                        var copy = (Object[])array.Clone();
-                        for (int i = 0; i < copy.Length; i++)
-                            if (copy[i] is not null && map.TryGetValue(copy[i], out Object m)) copy[i] = m;
-                        field.SetValue(c, copy);
-                    }
+                    if (field.GetValue(c) is Object o && map.TryGetValue(o, out Object mapped)) field.SetValue(c, mapped);
                 }
             }
         }
@@ -289,8 +269,6 @@ namespace UnityEngine
             if (routine.MoveNext()) Engine.coroutines.Add(coroutine);
             return coroutine;
         }
-
-        public void StopAllCoroutines() => Engine.coroutines.RemoveAll(c => c.owner == this);
     }
 
     public class Transform : Component
