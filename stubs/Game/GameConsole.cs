@@ -44,7 +44,7 @@ namespace StandInGame
                 Console.WriteLine("> " + line.Trim());
                 if (words[0] == "quit") return;
                 try { Execute(words); }
-                catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException || e is TargetInvocationException)
+                catch (Exception e)
                 {
                     Console.WriteLine($"Couldn't run '{line.Trim()}': {(e.InnerException ?? e).Message}");
                 }

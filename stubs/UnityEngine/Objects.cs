@@ -45,7 +45,6 @@ namespace UnityEngine
             switch (obj)
             {
                 case GameObject go: go.DestroyTree(); break;
-                case Transform t: t.gameObject.DestroyTree(); break;
                 case Component c:
                     c.gameObject.components.Remove(c);
                     c.Release();
@@ -67,17 +66,17 @@ namespace UnityEngine
             foreach (Object o in map.Values)
                 if (o is Component component && !(o is Transform)) Remap(component, map);
             root.name = original.name + "(Clone)";
-            root.transform.SetParent(parent, false);
-            if (parent == null) root.AwakeTree();
+            root.transform.SetParent(parent, false);   // which wakes the copy if it is active there
             return root;
         }
 
+        // The copy stays inactive while its children join it, so nothing wakes before the references are mapped.
         private static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map)
         {
             var copy = new GameObject(source.name, source.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes)
             {
                 layer = source.layer,
-                activeSelf = source.activeSelf
+                activeSelf = false
             };
             map[source] = copy;
             map[source.transform] = copy.transform;
@@ -95,6 +94,7 @@ namespace UnityEngine
             }
             foreach (Transform child in from.children)
                 CopyTree(child.gameObject, map).transform.SetParent(to, false);
+            copy.activeSelf = source.activeSelf;
             return copy;
         }
 
