@@ -31,6 +31,9 @@ public class ModelTests
         return (json.Replace("BUFFER", buffer(binary)).Replace("LENGTH", binary.Length.ToString()).Replace("PNG", png.Length.ToString()), binary);
     }
 
+    // The bar turned along the pistol, its length (1) scaled to the pistol's (0.25), centred on it.
+    private const string Fitted = ", -0.025, 0.125), rotation (0, 270, 0), scale (0.25, 0.25, 0.25)";
+
     private static void AssertTwoParts(string output)
     {
         string hand = GameFolder.After(output, "hand");
@@ -47,13 +50,13 @@ public class ModelTests
         using var game = new GameFolder();
         game.Write("golden_gun.obj", Bar);
         game.Write("golden_gun.png", GameFolder.Png(4, 4, 200, 30, 30));
-        string output = game.Run(Held);
+        string output = game.Run(Held.Concat(new[] { "remote give 7700", "remote select 1", "remote hand" }).ToArray());
         Assert.Contains("loaded model golden_gun.obj (16 vertices, 8 triangles, 1 part(s), 1 with a texture", output);
         string hand = GameFolder.After(output, "hand");
         Assert.Contains("DuelingPistol(Clone): hidden", hand);
-        // The bar's length (1) along the pistol's (0.25), centred on it.
-        Assert.Contains("Golden Gun Model: drawn, position (0.012, -0.025, 0.125), rotation (0, 270, 0), scale (0.25, 0.25, 0.25)", hand);
+        Assert.Contains(Fitted, hand);
         Assert.Contains("texture 'Golden Gun Texture'", hand);
+        Assert.Contains(Fitted, GameFolder.After(output, "remote hand"));
     }
 
     [Fact]

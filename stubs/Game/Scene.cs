@@ -73,7 +73,7 @@ namespace StandInGame
                 equipment.AddComponent<Equipment>().Type = equipmentType;
                 Transform barrelEnd = new GameObject("Barrel end").transform;
                 barrelEnd.SetParent(equipment.transform, false);
-                barrelEnd.localPosition = new Vector3(0f, 0.03f, 0.125f);
+                barrelEnd.localPosition = new Vector3(0f, 0.03f, 0.13f);
 
                 var pickup = new GameObject(english.Replace(" ", "") + " pickup");
                 pickup.transform.SetParent(prefabs.transform, false);
