@@ -82,12 +82,12 @@ namespace StandInGame
                 Part("Model", pickup.transform, gunShape, material).transform.localScale = Vector3.one * 1.5f;
                 scene.Network.spawnPrefabs.Add(pickup);
 
+                Sprite sprite = Sprite.Create(atlas, icon, new Vector2(0.5f, 0.5f), 100f);
+                sprite.name = english.Replace(" ", "") + "Icon";
                 scene.ItemList.items.Add(new ItemData
                 {
-                    name = english.Replace(" ", ""), Type = type, MaxUses = uses, Prefab = pickup, EquipmentPrefab = equipment, HeldInLeftHand = left,
-                    Icon = Sprite.Create(atlas, icon, new Vector2(0.5f, 0.5f), 100f),
+                    name = english.Replace(" ", ""), Type = type, MaxUses = uses, Prefab = pickup, EquipmentPrefab = equipment, HeldInLeftHand = left, Icon = sprite,
                 });
-                scene.ItemList.items[i].Icon.name = $"{english.Replace(" ", "")}Icon";
             }
             atlas.SetPixels(atlasPixels);
             atlas.Apply(false, true);
@@ -118,7 +118,6 @@ namespace StandInGame
             player.transform.localRotation = Quaternion.Euler(0f, facing, 0f);
             PlayerInfo info = player.AddComponent<PlayerInfo>();
             info.PlayerName = name;
-            info.isLocalPlayer = local;
             info.Inventory = player.AddComponent<PlayerInventory>();
             info.Inventory.isLocalPlayer = local;
             info.Inventory.slots.AddRange(new InventorySlot[4]);

@@ -20,23 +20,15 @@ public enum ItemType
 
 public enum EquipmentType { None, Gun, Rifle, Sword, Vacuum }
 
-public struct ItemUseId
-{
-    public int value;
-}
+public struct ItemUseId { }
 
 // Marks a static method as a command of the game's console.
 [AttributeUsage(AttributeTargets.Method)]
 public class CCommandAttribute : Attribute
 {
-    public CCommandAttribute(string name, string description = "", bool cheat = false, bool serverOnly = false)
-    {
-        Name = name;
-        Description = description;
-    }
+    public CCommandAttribute(string name, string description = "", bool cheat = false, bool serverOnly = false) => Name = name;
 
     public string Name { get; }
-    public string Description { get; }
 }
 
 public class ItemData : ScriptableObject

@@ -59,21 +59,21 @@ public class Hotkeys : MonoBehaviour
 
     private void Awake() => Instance = this;
 
-    private static PlayerInventory Followed(HotkeyMode mode) => mode == HotkeyMode.Spectator
+    private PlayerInventory Followed => currentMode == HotkeyMode.Spectator
         ? GameManager.LocalPlayerAsSpectator != null && GameManager.LocalPlayerAsSpectator.TargetPlayer != null ? GameManager.LocalPlayerAsSpectator.TargetPlayer.Inventory : null
         : GameManager.LocalPlayerInventory;
 
     // A selection of the player the hotbar follows (its own player, or the one spectated) shows on it.
     public void ShowSelection(PlayerInfo player, int slotIndex)
     {
-        if (player.Inventory == Followed(currentMode)) SelectInternal(slotIndex + 1);
+        if (player.Inventory == Followed) SelectInternal(slotIndex + 1);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SelectInternal(int index)
     {
         selectedIndex = index;
-        PlayerInventory inventory = Followed(currentMode);
+        PlayerInventory inventory = Followed;
         if (index <= 0 || index >= hotkeyUis.Length || inventory == null) return;
         ItemType held = inventory.GetEffectivelyEquippedItem();
         hotkeyUis[index].SetName(GameManager.AllItems.TryGetItemData(held, out ItemData data) ? data.LocalizedName : null);
