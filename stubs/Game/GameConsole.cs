@@ -210,11 +210,7 @@ namespace StandInGame
             for (int i = 0; i < rules.itemsParent.childCount; i++)
             {
                 string name = rules.itemsParent.GetChild(i).GetComponentInChildren<LocalizeStringEvent>(true).Text;
-                IEnumerable<string> chances = Enumerable.Range(0, 6).Select(tab =>
-                {
-                    float total = rules.GetItemPoolTotalWeight(tab);
-                    return FormattableString.Invariant($"{(total > 0f ? rules.GetWeight(tab, rules.itemOrder[i]) / total * 100f : 0f):0.#}%");
-                });
+                IEnumerable<string> chances = Enumerable.Range(0, 6).Select(tab => FormattableString.Invariant($"{rules.GetChancePercent(tab, rules.itemOrder[i]):0.#}%"));
                 Console.WriteLine($"odds row '{name}': {string.Join(" ", chances)}");
             }
         }

@@ -60,22 +60,23 @@ namespace StandInGame
             for (int i = 0; i < Items.Length; i++)
             {
                 var (type, english, german, color, uses, left, equipmentType) = Items[i];
+                string id = english.Replace(" ", "");
                 string key = $"Items/ITEM_{(int)type}";
                 LocalizationManager.Strings["en"][key] = english;
                 LocalizationManager.Strings["de"][key] = german;
                 var icon = new Rect(i % 4 * 64, i / 4 * 64, 64, 64);
                 DrawIcon(atlasPixels, 256, icon, color);
-                var material = new Material(shader) { name = english.Replace(" ", "") };
+                var material = new Material(shader) { name = id };
                 material.SetColor("_BaseColor", color);
                 material.SetTexture("_BaseMap", Texture2D.whiteTexture);
 
-                GameObject equipment = Part(english.Replace(" ", ""), prefabs.transform, gunShape, material);
+                GameObject equipment = Part(id, prefabs.transform, gunShape, material);
                 equipment.AddComponent<Equipment>().Type = equipmentType;
                 Transform barrelEnd = new GameObject("Barrel end").transform;
                 barrelEnd.SetParent(equipment.transform, false);
                 barrelEnd.localPosition = new Vector3(0f, 0.03f, 0.13f);
 
-                var pickup = new GameObject(english.Replace(" ", "") + " pickup");
+                var pickup = new GameObject(id + " pickup");
                 pickup.transform.SetParent(prefabs.transform, false);
                 pickup.AddComponent<PhysicalItem>().itemType = type;
                 pickup.AddComponent<NetworkIdentity>().assetId = 0x1000u + (uint)type;
@@ -83,10 +84,10 @@ namespace StandInGame
                 scene.Network.spawnPrefabs.Add(pickup);
 
                 Sprite sprite = Sprite.Create(atlas, icon, new Vector2(0.5f, 0.5f), 100f);
-                sprite.name = english.Replace(" ", "") + "Icon";
+                sprite.name = id + "Icon";
                 scene.ItemList.items.Add(new ItemData
                 {
-                    name = english.Replace(" ", ""), Type = type, MaxUses = uses, Prefab = pickup, EquipmentPrefab = equipment, HeldInLeftHand = left, Icon = sprite,
+                    name = id, Type = type, MaxUses = uses, Prefab = pickup, EquipmentPrefab = equipment, HeldInLeftHand = left, Icon = sprite,
                 });
             }
             atlas.SetPixels(atlasPixels);

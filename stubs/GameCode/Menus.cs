@@ -139,8 +139,7 @@ public class PauseMenu : MonoBehaviour
             foreach (int pool in new[] { 1, 2, 3, 4, 5, 0 })
             {
                 changed |= !rules.IsSpawnChanceDefault(pool, items[i].Type);
-                float total = rules.GetItemPoolTotalWeight(pool);
-                tooltip += $"{(total > 0f ? rules.GetWeight(pool, items[i].Type) / total * 100f : 0f):0}% {itemPoolLocStrings[pool]}\n";
+                tooltip += $"{rules.GetChancePercent(pool, items[i].Type):0}% {itemPoolLocStrings[pool]}\n";
             }
             itemProbabilityTooltip.RegisterTooltip(allItemProbabilities[i].GetComponent<RectTransform>(), tooltip, items[i].Icon);
             allItemProbabilities[i].transform.GetChild(2).gameObject.SetActive(changed);

@@ -112,6 +112,13 @@ public class MatchSetupRules : SingletonNetworkBehaviour<MatchSetupRules>
     public float GetItemPoolTotalWeight(int pool) => GetPool(pool, false).TotalSpawnChanceWeight;
     public float GetWeight(int pool, ItemType item) => GetPool(pool, false).GetSpawnChanceWeight(item);
 
+    // The item's share of the pool in use, in %.
+    public float GetChancePercent(int pool, ItemType item)
+    {
+        float total = GetItemPoolTotalWeight(pool);
+        return total > 0f ? GetWeight(pool, item) / total * 100f : 0f;
+    }
+
     public float GetDefaultItemFactor(int pool, ItemType item)
     {
         ItemPool defaults = GetPool(pool, true);

@@ -288,19 +288,25 @@ namespace UnityEngine
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
-            Vector3 position = this.position, scale = lossyScale;
-            Quaternion rotation = this.rotation;
-            parentTransform?.children.Remove(this);
-            parentTransform = newParent;
-            newParent?.children.Add(this);
             if (worldPositionStays)
             {
+                Vector3 position = this.position, scale = lossyScale;
+                Quaternion rotation = this.rotation;
+                Attach(newParent);
                 this.position = position;
                 this.rotation = rotation;
                 Vector3 parentScale = newParent != null ? newParent.lossyScale : Vector3.one;
                 localScale = new Vector3(scale.x / parentScale.x, scale.y / parentScale.y, scale.z / parentScale.z);
             }
+            else Attach(newParent);
             if (!gameObject.destroyed) gameObject.AwakeTree();
+        }
+
+        private void Attach(Transform newParent)
+        {
+            parentTransform?.children.Remove(this);
+            parentTransform = newParent;
+            newParent?.children.Add(this);
         }
 
         public Matrix4x4 localToWorldMatrix =>
