@@ -102,11 +102,7 @@ namespace BepInEx.Configuration
             FormattableString.Invariant($"# Acceptable value range: From {MinValue} to {MaxValue}");
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
-        public ConfigEntryBase ChangedSetting { get; }
-    }
+    public sealed class SettingChangedEventArgs : EventArgs { }
 
     public abstract class ConfigEntryBase
     {
@@ -175,7 +171,7 @@ namespace BepInEx.Configuration
             if (saveOnInit) Save();
         }
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
+        public bool SaveOnConfigSet { get; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         private static string Id(string section, string key) => section + "\u0001" + key;
@@ -211,7 +207,7 @@ namespace BepInEx.Configuration
         public bool TryGetEntry(string section, string key, out ConfigEntryBase entry) => _entries.TryGetValue(Id(section, key), out entry);
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs());
             if (SaveOnConfigSet) Save();
         }
 

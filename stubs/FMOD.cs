@@ -135,7 +135,7 @@ namespace FMOD
 
 namespace FMOD.Studio
 {
-    public enum STOP_MODE { ALLOWFADEOUT, IMMEDIATE }
+    public enum STOP_MODE { ALLOWFADEOUT }
 
     internal sealed class EventData { internal string Path; internal bool Playing, Released; }
 

@@ -18,7 +18,7 @@ public enum ItemType
     VACUUM_GUN = 5,
 }
 
-public enum EquipmentType { None, Gun, Rifle, Sword, Vacuum }
+public enum EquipmentType { Gun, Rifle, Sword, Vacuum }
 
 public struct ItemUseId { }
 

@@ -9,7 +9,7 @@ using UnityEngine.Rendering;
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
-    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+    public enum ShaderPropertyType { Color, Float, Range, Texture }
 }
 
 namespace UnityEngine
@@ -32,7 +32,6 @@ namespace UnityEngine
 
         public int subMeshCount
         {
-            get => submeshes.Count;
             set
             {
                 while (submeshes.Count > value) submeshes.RemoveAt(submeshes.Count - 1);
@@ -117,7 +116,6 @@ namespace UnityEngine
         public void SetColor(string property, Color value) => values[property] = value;
         public Color GetColor(string property) => values.TryGetValue(property, out object v) && v is Color c ? c : Color.black;
         public void SetFloat(string property, float value) => values[property] = value;
-        public float GetFloat(string property) => values.TryGetValue(property, out object v) && v is float f ? f : 0f;
         public void SetTexture(string property, Texture value) => values[property] = value;
         public Texture GetTexture(string property) => values.TryGetValue(property, out object v) ? v as Texture : null;
         public void SetTextureScale(string property, Vector2 value) => values[property + "_Scale"] = value;

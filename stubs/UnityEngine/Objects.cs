@@ -28,7 +28,6 @@ namespace UnityEngine
         private static bool Dead(Object o) => o is null || o.destroyed;
         public static bool operator ==(Object a, Object b) => Dead(a) ? Dead(b) : !Dead(b) && ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !Dead(o);
         public override string ToString() => name;
 
         internal Object ShallowCopy() => (Object)MemberwiseClone();
@@ -132,7 +131,6 @@ namespace UnityEngine
                 if (type != typeof(RectTransform)) AddComponent(type);
         }
 
-        public GameObject() : this("New Game Object") { }
 
         public GameObject gameObject => this;
 
@@ -280,11 +278,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value, true);
-        }
+        public Transform parent => parentTransform;
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
@@ -362,13 +356,12 @@ namespace UnityEngine
         public static float time => (float)timeAsDouble;
         public static double timeAsDouble { get; internal set; }
         public static float unscaledTime => time;
-        public static float deltaTime => 1f / Engine.FrameRate;
         public static int frameCount { get; internal set; }
     }
 
-    // Not Unity's: the frame loop that the stand-in game runs, 60 frames a second. Each frame advances
-    // Time, runs Update on every live, active and enabled behaviour, steps the coroutines, then carries
-    // out the frame's Destroy calls.
+    // Not Unity's: the frame loop that the stand-in game runs, 60 frames a second. Each frame carries out
+    // the Destroy calls made between frames (by a typed command), advances Time, runs Update on every live,
+    // active and enabled behaviour, steps the coroutines, then carries out the frame's Destroy calls.
     public static class Engine
     {
         public const int FrameRate = 60;
@@ -379,6 +372,7 @@ namespace UnityEngine
 
         public static void Frame()
         {
+            DestroyPending();
             Time.frameCount++;
             Time.timeAsDouble = (double)Time.frameCount / FrameRate;
             foreach (MonoBehaviour b in behaviours.ToArray())
@@ -391,6 +385,11 @@ namespace UnityEngine
                 catch (Exception e) { alive = false; Console.WriteLine($"Exception in a coroutine of {c.owner.name}: {e}"); }
                 if (!alive) coroutines.Remove(c);
             }
+            DestroyPending();
+        }
+
+        private static void DestroyPending()
+        {
             foreach (Object o in pendingDestroy.ToArray()) Object.DestroyImmediate(o);
             pendingDestroy.Clear();
         }
