@@ -171,7 +171,6 @@ namespace BepInEx.Configuration
             if (saveOnInit) Save();
         }
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         private static string Id(string section, string key) => section + "\u0001" + key;
@@ -200,7 +199,7 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription);
             _entries[id] = entry;
             if (_orphans.Remove(id, out var orphan) && entry.TryParse(orphan.Value, out object parsed)) entry.SetWithoutEvents(parsed);
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
@@ -208,7 +207,7 @@ namespace BepInEx.Configuration
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
             SettingChanged?.Invoke(this, new SettingChangedEventArgs());
-            if (SaveOnConfigSet) Save();
+            Save();
         }
 
         public void Save()

@@ -118,7 +118,7 @@ public class ModelTests
         string output = game.Run("cheats on", "giveGoldenGun", "select 1", "config \"Golden Gun Model\" Scale 2", "hand", "config \"Golden Gun Model\" Scale 1", "hand");
         Assert.Contains("Golden Gun Model: drawn, position (0.025, -0.05, 0.25), rotation (0, 270, 0), scale (0.5, 0.5, 0.5)", GameFolder.After(output, "hand"));
         // Back to 1: the old model is gone before the look is rebuilt, so the pistol alone is measured again.
-        Assert.Contains(Fitted, GameFolder.After(output[output.IndexOf("Scale 1", StringComparison.Ordinal)..], "hand"));
+        Assert.Contains(Fitted, GameFolder.After(output[output.IndexOf("> config \"Golden Gun Model\" Scale 1")..], "hand"));
         string putAway = game.Run("cheats on", "giveGoldenGun", "select 1", "select 0", "hand");
         Assert.Contains("DuelingPistol(Clone) (Gun), put away\n  DuelingPistol(Clone): drawn", GameFolder.After(putAway, "hand"));
         Assert.DoesNotContain("Golden Gun Model", GameFolder.After(putAway, "hand"));

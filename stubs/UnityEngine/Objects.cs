@@ -32,7 +32,7 @@ namespace UnityEngine
 
         internal Object ShallowCopy() => (Object)MemberwiseClone();
 
-        // Deferred to the end of the frame.
+        // Deferred to the end of the frame, or, made between frames, to the start of the next one.
         public static void Destroy(Object obj)
         {
             if (!Dead(obj)) Engine.pendingDestroy.Add(obj);
@@ -130,7 +130,6 @@ namespace UnityEngine
             foreach (Type type in components)
                 if (type != typeof(RectTransform)) AddComponent(type);
         }
-
 
         public GameObject gameObject => this;
 
