@@ -92,8 +92,9 @@ namespace MyMod
             }
             catch (Exception ex)
             {
-                // Nothing half-loaded is kept: Mesh reads as null, so callers fall back to the
-                // base item's look or the tint.
+                // Nothing half-loaded is kept: a mesh already built is destroyed and Mesh reads as
+                // null, so callers fall back to the base item's look or the tint.
+                if (mesh != null) UnityEngine.Object.Destroy(mesh);
                 mesh = null;
                 parts = new List<ModelPart>();
                 Plugin.Log.LogError(string.Format("{0}: couldn't read the model file {1}: {2}", item, file, ex.Message));
