@@ -119,7 +119,7 @@ namespace MyMod
             {
                 try
                 {
-                    lookObject = CustomItemVisuals.CreateFittedModel(template.transform, ownModels, item, model, "on the dropped pickup").Item1;
+                    lookObject = CustomItemVisuals.CreateFittedModel(template.transform, ownModels, item, model, "on the dropped pickup").root;
                     // The copy's own renderers are hidden only once the model exists. If anything
                     // fails, they stay visible.
                     foreach (Renderer r in ownModels) r.enabled = false;

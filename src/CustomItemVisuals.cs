@@ -8,7 +8,7 @@ namespace MyMod
     // Makes the unique guns look different. Two visual-only methods, both of which are purely local to this
     // game (no networking), so everyone else still sees a normal pistol.
     //
-    // 1. An inventory icon (CustomItem.MakeIcon).
+    // 1. An inventory icon (MakeIcon).
     // 2. The gun in your hand. If the item has a model (CustomItemModel) or a tint (see the *Tint* fields on
     //    CustomItem) we build a copy of the held gun with the new look and hide the original, so everything on
     //    the original (its firing point, its animations) still works. This loop sorts that out every frame.
@@ -56,10 +56,10 @@ namespace MyMod
                 var pixels = icon.GetPixels(); // a copy of the pixels, which we then change
                 for (var i = 0; i < pixels.Length; i++)
                 {
-                    var original_pixel = pixels[i];
+                    var originalPixel = pixels[i];
                     // Perceived brightness from 0 to 1, weighted towards green; pure white gives 1
                     // and black gives 0.
-                    var brightness = original_pixel.r * 0.299f + original_pixel.g * 0.587f + original_pixel.b * 0.114f;
+                    var brightness = originalPixel.r * 0.299f + originalPixel.g * 0.587f + originalPixel.b * 0.114f;
                     // The factor runs from 0.25 for black to 1.35 for white, so dark pixels keep a
                     // trace of the tint and bright ones overshoot. The multiply also scales alpha,
                     // which is put back below.
@@ -67,10 +67,10 @@ namespace MyMod
                     // With a gold-like tint (1, 0.8, 0) on a white pixel: dyed (1.35, 1.08, 0),
                     // blended (1.30, 1.07, 0.15). Channels above 1 saturate when stored in the
                     // 8-bit texture.
-                    dyed = Color.Lerp(original_pixel, dyed, 0.85f); // mostly the tint, with a little of the original colour coming through
+                    dyed = Color.Lerp(originalPixel, dyed, 0.85f); // mostly the tint, with a little of the original colour coming through
                     // Lerp and the multiply above both change alpha, so the original is copied
                     // back last.
-                    dyed.a = original_pixel.a; // keeps the transparency
+                    dyed.a = originalPixel.a; // keeps the transparency
                     pixels[i] = dyed;
                 }
                 icon.SetPixels(pixels);
@@ -569,17 +569,17 @@ namespace MyMod
 
         // Sets the tint on every colour property the shader has, and makes the material a little metallic and
         // smooth. If the shader has none of those colour properties, its properties are logged (once).
-        private static void TintMaterial(Material gold, Material original, Color color)
+        private static void TintMaterial(Material material, Material original, Color color)
         {
             var tinted = false;
 
             // Every matching property is set, not just the first; one match is enough to count as
             // tinted.
             foreach (var name in new[] { "_BaseColor", "_Color", "_MainColor", "_Tint", "_TintColor", "_Albedo" })
-                if (gold.HasProperty(name)) { gold.SetColor(name, color); tinted = true; }
+                if (material.HasProperty(name)) { material.SetColor(name, color); tinted = true; }
 
-            if (gold.HasProperty("_Metallic")) gold.SetFloat("_Metallic", 0.8f);
-            if (gold.HasProperty("_Smoothness")) gold.SetFloat("_Smoothness", 0.7f);
+            if (material.HasProperty("_Metallic")) material.SetFloat("_Metallic", 0.8f);
+            if (material.HasProperty("_Smoothness")) material.SetFloat("_Smoothness", 0.7f);
 
             if (!tinted && !loggedShaderInfo)
             {
